@@ -299,8 +299,7 @@ namespace PriviRa
             }
 
             //获取证书实体
-            X509Certificate2 cert = new X509Certificate2();
-            cert.Import(pbCert);
+            X509Certificate2 cert = new X509Certificate2(pbCert);
 
             //返回证书信息
             rtn[0] = "true";
@@ -1454,8 +1453,7 @@ namespace PriviRa
             Array.Resize(ref pbCert, (int)pulCertLen);
 
             //获取证书实体
-            X509Certificate2 cert = new X509Certificate2();
-            cert.Import(pbCert);
+            X509Certificate2 cert = new X509Certificate2(pbCert);
             return cert;
         }
 

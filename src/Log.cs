@@ -13,7 +13,7 @@ namespace PriviRa
         {
             fileSize = 2097152;//默认log文本大小为2M
 
-            string defalt_logfilepath = System.IO.Directory.GetCurrentDirectory() + "\\";//默认log文本路径：程序当前路径
+            string defalt_logfilepath = System.IO.Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;//默认log文本路径：程序当前路径
             fileLogPath = defalt_logfilepath;
         }
 

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+// 替身读取环境变量，测试不能并行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PriviRa.Tests
+{
+    /// <summary>
+    /// stubs/make-keys.sh 生成的样例锁（仓库根目录下的 keys/）
+    /// </summary>
+    static class SampleKeys
+    {
+        public const string Pin = "123456";
+        public const string SecretKey = "0123456789ABCDEF0123456789ABCDEF";
+
+        public static string Folder(string name)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../keys", name));
+        }
+
+        public static X509Certificate2 Certificate(string path)
+        {
+            return new X509Certificate2(Path.Combine(Folder(path)));
+        }
+
+        /// <summary>
+        /// 待签名的临时文件
+        /// </summary>
+        public static string NewFile()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "PriviRa 待签名文件");
+            return file;
+        }
+    }
+}
