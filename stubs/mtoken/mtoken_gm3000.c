@@ -280,7 +280,6 @@ ULONG SKF_GetDevInfo(HANDLE hDev, DEVINFO *pDevInfo)
     snprintf(pDevInfo->Manufacturer, sizeof pDevInfo->Manufacturer, "PriviRa mtoken stand-in");
     snprintf(pDevInfo->Label, sizeof pDevInfo->Label, "%s", base_name(handles[hDev - 1].path));
     snprintf(pDevInfo->SerialNumber, sizeof pDevInfo->SerialNumber, "%s", base_name(handles[hDev - 1].path));
-    pDevInfo->AlgAsymCap = SGD_RSA;
     return SAR_OK;
 }
 

@@ -21,9 +21,23 @@ namespace PriviRa.Tests
             return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../keys", name));
         }
 
+        /// <summary>
+        /// 插入样例锁：BJ开头的是BJCA锁，其余是GM3000锁；不存在的目录即没有锁
+        /// </summary>
+        public static CryptInterface Plug(string name)
+        {
+            if (name.StartsWith("BJ"))
+            {
+                Environment.SetEnvironmentVariable("XTXAPP_DEVICE", Folder(name));
+                return new BjCA();
+            }
+            Environment.SetEnvironmentVariable("MTOKEN_DEVICE", Folder(name));
+            return new LM3000();
+        }
+
         public static X509Certificate2 Certificate(string path)
         {
-            return new X509Certificate2(Path.Combine(Folder(path)));
+            return new X509Certificate2(Folder(path));
         }
 
         /// <summary>
