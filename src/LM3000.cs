@@ -70,6 +70,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "版本信息错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -77,8 +78,14 @@ namespace PriviRa
             rtn[0] = "true";
             Microsoft.Win32.RegistryKey R = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey RegObj2;
-            RegObj2 = R.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography\\Defaults\\Provider\\Longmai mToken GM3000 CSP V1.1", true);
-            object TmpVal = RegObj2.GetValue("CurrentVer");
+            RegObj2 = R.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography\\Defaults\\Provider\\Longmai mToken GM3000 CSP V1.1");
+            object TmpVal = null;
+            if (RegObj2 != null)
+            {
+                TmpVal = RegObj2.GetValue("CurrentVer");
+                RegObj2.Close();
+            }
+
             if (TmpVal != null)
             {
                 rtn[1] = TmpVal.ToString().Trim();
@@ -88,6 +95,7 @@ namespace PriviRa
                 rtn[1] = "2.1.17.227";
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -135,6 +143,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -146,6 +155,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -158,6 +168,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "遍历容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -173,6 +184,7 @@ namespace PriviRa
                 rtn[1] = "RSA";
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -220,6 +232,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -231,6 +244,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -243,6 +257,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "遍历容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -256,6 +271,7 @@ namespace PriviRa
                 {
                     rtn[0] = "false";
                     rtn[1] = "打开应用错误";
+                    SKFApi.SKF_DisConnectDev(phDev);
                     return rtn;
                 }
 
@@ -268,6 +284,7 @@ namespace PriviRa
                 {
                     rtn[0] = "false";
                     rtn[1] = "遍历容器错误";
+                    SKFApi.SKF_DisConnectDev(phDev);
                     return rtn;
                 }
             }
@@ -282,6 +299,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -295,6 +313,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "导出证书错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -341,6 +360,7 @@ namespace PriviRa
                 rtn[8] = signCert.SerialNumber;
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -386,6 +406,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -396,6 +417,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
             uint puiRetryCount = 0;
@@ -413,6 +435,7 @@ namespace PriviRa
                 rtn[1] = "口令正确";
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -462,6 +485,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -473,6 +497,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -486,6 +511,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "口令错误请重试";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -498,13 +524,16 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "遍历容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
             //如果遍历容器为0，则是SM2容器
             if (uclistconlen == 0)
             {
-                return this.ECCSignFile(phDev, phApplication, inputFile, keyPasswd);
+                rtn = this.ECCSignFile(phDev, phApplication, inputFile, keyPasswd);
+                SKFApi.SKF_DisConnectDev(phDev);
+                return rtn;
             }
 
             //否则是RSA容器
@@ -520,10 +549,19 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
             byte[] inputBytes = this.GetFileHash(inputFile);
+            if (inputBytes == null)
+            {
+                rtn[0] = "false";
+                rtn[1] = "读取文件错误";
+                SKFApi.SKF_DisConnectDev(phDev);
+                return rtn;
+            }
+
             int inputBytesLength = inputBytes.Length;
             byte[] signValue = new byte[128];
             uint signValueLength = 128;
@@ -540,6 +578,7 @@ namespace PriviRa
                 rtn[1] = Convert.ToBase64String(signValue);
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -589,6 +628,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -600,6 +640,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -612,13 +653,16 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "遍历容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
             //如果遍历容器为0，则是SM2容器
             if (uclistconlen == 0)
             {
-                return this.ECCVerifyFile(phDev, phApplication, inputFile, signValue);
+                rtn = this.ECCVerifyFile(phDev, phApplication, inputFile, signValue);
+                SKFApi.SKF_DisConnectDev(phDev);
+                return rtn;
             }
 
             //否则是RSA容器
@@ -634,6 +678,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -676,6 +721,14 @@ namespace PriviRa
             struPubKey.PublicExponent = array;
 
             byte[] inputBytes = this.GetFileHash(inputFile);
+            if (inputBytes == null)
+            {
+                rtn[0] = "false";
+                rtn[1] = "读取文件错误";
+                SKFApi.SKF_DisConnectDev(phDev);
+                return rtn;
+            }
+
             int inputBytesLength = inputBytes.Length;
             byte[] valueBase64Decode = Convert.FromBase64String(signValue);
             int valueBase64DecodeLength = valueBase64Decode.Length;
@@ -692,6 +745,7 @@ namespace PriviRa
                 rtn[1] = "文件验签成功";
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -741,6 +795,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -752,6 +807,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -765,6 +821,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "口令错误请重试";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -777,13 +834,16 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "遍历容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
             //如果遍历容器为0，则是SM2容器
             if (uclistconlen == 0)
             {
-                return this.ECCEncryptString(phDev, phApplication, secretKey);
+                rtn = this.ECCEncryptString(phDev, phApplication, secretKey);
+                SKFApi.SKF_DisConnectDev(phDev);
+                return rtn;
             }
 
             //否则是RSA容器
@@ -799,6 +859,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -819,6 +880,7 @@ namespace PriviRa
                 rtn[1] = Convert.ToBase64String(secretKeyEncryptValue);
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -868,6 +930,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "枚举应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -879,6 +942,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开应用错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -892,6 +956,7 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "口令错误请重试";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
@@ -904,13 +969,16 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "遍历容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
             //如果遍历容器为0，则是SM2容器
             if (uclistconlen == 0)
             {
-                return this.ECCDecryptString(phDev, phApplication, encryptedKey, keyPasswd);
+                rtn = this.ECCDecryptString(phDev, phApplication, encryptedKey, keyPasswd);
+                SKFApi.SKF_DisConnectDev(phDev);
+                return rtn;
             }
 
             //否则是RSA容器
@@ -926,14 +994,16 @@ namespace PriviRa
             {
                 rtn[0] = "false";
                 rtn[1] = "打开容器错误";
+                SKFApi.SKF_DisConnectDev(phDev);
                 return rtn;
             }
 
             uint decryptedKeyLength = 128;
             byte[] encryptedKeyBase64Decode = Convert.FromBase64String(encryptedKey);
-            byte[] decryptedKey = new byte[32];
+            byte[] decryptedKey = new byte[128];
 
-            uintret = SKFApi.SKF_RSADecrypt(phContainer, true, encryptedKeyBase64Decode, decryptedKeyLength, decryptedKey, ref decryptedKeyLength);
+            uintret = SKFApi.SKF_RSADecrypt(phContainer, true, encryptedKeyBase64Decode, (uint)encryptedKeyBase64Decode.Length, decryptedKey, ref decryptedKeyLength);
+            Array.Resize(ref decryptedKey, (int)decryptedKeyLength);
             this.messageOut("解密数据", uintret);
             if (uintret != 0)
             {
@@ -946,6 +1016,7 @@ namespace PriviRa
                 rtn[1] = Encoding.UTF8.GetString(decryptedKey);
             }
 
+            SKFApi.SKF_DisConnectDev(phDev);
             return rtn;
         }
 
@@ -1257,6 +1328,13 @@ namespace PriviRa
             }
 
             byte[] inputBytes = this.GetFileHash(inputFile);
+            if (inputBytes == null)
+            {
+                rtn[0] = "false";
+                rtn[1] = "读取文件错误";
+                return rtn;
+            }
+
             Array.Resize(ref inputBytes, 32);
             int inputBytesLength = inputBytes.Length;
 
@@ -1339,6 +1417,13 @@ namespace PriviRa
             }
 
             byte[] inputBytes = this.GetFileHash(inputFile);
+            if (inputBytes == null)
+            {
+                rtn[0] = "false";
+                rtn[1] = "读取文件错误";
+                return rtn;
+            }
+
             Array.Resize(ref inputBytes, 32);
             int inputBytesLength = inputBytes.Length;
 
@@ -1454,6 +1539,7 @@ namespace PriviRa
 
             //获取证书实体
             X509Certificate2 cert = new X509Certificate2(pbCert);
+            SKFApi.SKF_DisConnectDev(phDev);
             return cert;
         }
 

@@ -109,6 +109,12 @@ namespace PriviRa
         public static extern uint SKF_ConnectDev(string szName, ref uint phDev);
 
         /// <summary>
+        /// 断开设备，释放设备句柄及其下的应用、容器句柄
+        /// </summary>
+        [DllImport("mtoken_gm3000.dll")]
+        public static extern uint SKF_DisConnectDev(uint hDev);
+
+        /// <summary>
         /// 获取设备信息
         /// </summary>
         [DllImport("mtoken_gm3000.dll")]

@@ -1,6 +1,6 @@
 /*
  * 龙脉 GM3000 SKF 驱动 mtoken_gm3000.dll 的替身（stand-in），不是龙脉的驱动，也没有 USB Key。
- * 只有 PriviRa.SKFApi 声明的 18 个函数，参数按 SKFApi 的封送方式（句柄 32 位，BOOL 为 int）。
+ * 只有 PriviRa.SKFApi 声明的 19 个函数，参数按 SKFApi 的封送方式（句柄 32 位，BOOL 为 int）。
  * 插入的锁是环境变量 MTOKEN_DEVICE 指向的目录（未设或不存在：没有锁），目录名即设备名；
  * 子目录是应用（按名称的字节序排列），应用目录里的 pin 文件是用户口令，子目录是容器；
  * 容器里有 sign.cer、sign.key、exchange.cer、exchange.key（DER 证书，PEM 私钥，RSA 或 SM2）。
@@ -61,27 +61,34 @@ typedef struct { BYTE r[64]; BYTE s[64]; } ECCSIGNATUREBLOB;
 
 #define SGD_RSA 0x00010000
 
-/* 句柄表：句柄是表的下标加 1，同一路径总是同一个句柄 */
+/* 句柄表：句柄是表的下标加 1，每次连接、打开都占一个新句柄，断开设备时连同其下的句柄一起释放 */
 enum { KIND_DEV = 1, KIND_APP, KIND_CON };
 static struct { int kind; char path[PATH_MAX]; int parent; int loggedIn; } handles[256];
-static int handleCount;
 
 static HANDLE open_handle(int kind, const char *path, int parent)
 {
-    for (int i = 0; i < handleCount; i++)
-        if (handles[i].kind == kind && strcmp(handles[i].path, path) == 0)
+    for (int i = 0; i < 256; i++)
+        if (handles[i].kind == 0) {
+            handles[i].kind = kind;
+            snprintf(handles[i].path, PATH_MAX, "%s", path);
+            handles[i].parent = parent;
+            handles[i].loggedIn = 0;
             return i + 1;
-    if (handleCount == 256)
-        return 0;
-    handles[handleCount].kind = kind;
-    snprintf(handles[handleCount].path, PATH_MAX, "%s", path);
-    handles[handleCount].parent = parent;
-    return ++handleCount;
+        }
+    return 0;
+}
+
+static void close_handle(HANDLE h)
+{
+    for (int i = 0; i < 256; i++)
+        if (handles[i].kind != 0 && handles[i].parent == (int)h)
+            close_handle(i + 1);
+    handles[h - 1].kind = 0;
 }
 
 static int valid(HANDLE h, int kind)
 {
-    return h >= 1 && h <= (HANDLE)handleCount && handles[h - 1].kind == kind;
+    return h >= 1 && h <= 256 && handles[h - 1].kind == kind;
 }
 
 static int is_dir(const char *path)
@@ -269,6 +276,14 @@ ULONG SKF_ConnectDev(const char *szName, HANDLE *phDev)
         return SAR_DEVICE_REMOVED;
     *phDev = open_handle(KIND_DEV, dev, 0);
     return *phDev ? SAR_OK : SAR_FAIL;
+}
+
+ULONG SKF_DisConnectDev(HANDLE hDev)
+{
+    if (!valid(hDev, KIND_DEV))
+        return SAR_INVALIDHANDLEERR;
+    close_handle(hDev);
+    return SAR_OK;
 }
 
 ULONG SKF_GetDevInfo(HANDLE hDev, DEVINFO *pDevInfo)

@@ -12,6 +12,38 @@ namespace PriviRa.Tests
             Assert.Equal(new[] { "true", "1.0.0" }, SampleKeys.Plug("LM3000RSA").GetVersion());
         }
 
+        /// <summary>
+        /// 注册表里没有龙脉CSP时给默认版本；Mono缓存注册表，故在新的应用程序域里读
+        /// </summary>
+        [Fact]
+        public void GetVersion_WithoutTheCspKey_GivesTheDefault()
+        {
+            SampleKeys.Plug("LM3000RSA");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", SampleKeys.Folder("no-registry"));
+            AppDomain domain = AppDomain.CreateDomain("no-registry", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("version", new LM3000().GetVersion()));
+                Assert.Equal(new[] { "true", "2.1.17.227" }, (string[])domain.GetData("version"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
+            }
+        }
+
+        [Fact]
+        public void EveryCall_DisconnectsTheDevice()
+        {
+            CryptInterface key = SampleKeys.Plug("LM3000SM2");
+            string file = SampleKeys.NewFile();
+            for (int i = 0; i < 100; i++)
+            {
+                Assert.Equal("true", key.SignFile(file, SampleKeys.Pin)[0]);
+            }
+        }
+
         [Theory]
         [InlineData("LM3000RSA", "RSA")]
         [InlineData("LM3000SM2", "SM2")]
@@ -42,6 +74,18 @@ namespace PriviRa.Tests
         {
             string envelope = SampleKeys.Plug(madeFor).RSAEncryptString(SampleKeys.SecretKey, SampleKeys.Pin)[1];
             Assert.Equal(new[] { "false", "数字信封解密失败，请插入正确的锁" }, SampleKeys.Plug(opener).RSADecryptString(envelope, SampleKeys.Pin));
+        }
+
+        [Theory]
+        [InlineData("LM3000RSA")]
+        [InlineData("LM3000SM2")]
+        public void MissingFile_IsNeitherSignedNorVerified(string device)
+        {
+            CryptInterface key = SampleKeys.Plug(device);
+            string signValue = key.SignFile(SampleKeys.NewFile(), SampleKeys.Pin)[1];
+            string missing = SampleKeys.Folder("missing-file");
+            Assert.Equal(new[] { "false", "读取文件错误" }, key.SignFile(missing, SampleKeys.Pin));
+            Assert.Equal(new[] { "false", "读取文件错误" }, key.VerifyFile(missing, signValue));
         }
 
         [Fact]
