@@ -149,7 +149,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             this.messageOut("打开应用", uintret);
             if (uintret != 0)
             {
@@ -238,7 +238,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             this.messageOut("打开应用", uintret);
             if (uintret != 0)
             {
@@ -265,7 +265,7 @@ namespace PriviRa
             {
                 //打开应用
                 phApplication = 0;
-                uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[2].ToString(), ref phApplication);
+                uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[2], ref phApplication);
                 this.messageOut("打开应用", uintret);
                 if (uintret != 0)
                 {
@@ -412,7 +412,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             if (uintret != 0)
             {
                 rtn[0] = "false";
@@ -491,7 +491,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             this.messageOut("打开应用", uintret);
             if (uintret != 0)
             {
@@ -562,11 +562,10 @@ namespace PriviRa
                 return rtn;
             }
 
-            int inputBytesLength = inputBytes.Length;
             byte[] signValue = new byte[128];
             uint signValueLength = 128;
 
-            uintret = SKFApi.SKF_RSASignData(phContainer, inputBytes, (uint)inputBytesLength, signValue, ref signValueLength);
+            uintret = SKFApi.SKF_RSASignData(phContainer, inputBytes, (uint)inputBytes.Length, signValue, ref signValueLength);
             if (uintret != 0)
             {
                 rtn[0] = "false";
@@ -634,7 +633,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             this.messageOut("打开应用", uintret);
             if (uintret != 0)
             {
@@ -729,11 +728,9 @@ namespace PriviRa
                 return rtn;
             }
 
-            int inputBytesLength = inputBytes.Length;
             byte[] valueBase64Decode = Convert.FromBase64String(signValue);
-            int valueBase64DecodeLength = valueBase64Decode.Length;
 
-            uintret = SKFApi.SKF_RSAVerify(phDev, ref struPubKey, inputBytes, (uint)inputBytesLength, valueBase64Decode, (uint)valueBase64DecodeLength);
+            uintret = SKFApi.SKF_RSAVerify(phDev, ref struPubKey, inputBytes, (uint)inputBytes.Length, valueBase64Decode, (uint)valueBase64Decode.Length);
             if (uintret != 0)
             {
                 rtn[0] = "false";
@@ -801,7 +798,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             this.messageOut("打开应用", uintret);
             if (uintret != 0)
             {
@@ -936,7 +933,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[0], ref phApplication);
             this.messageOut("打开应用", uintret);
             if (uintret != 0)
             {
@@ -1336,10 +1333,9 @@ namespace PriviRa
             }
 
             Array.Resize(ref inputBytes, 32);
-            int inputBytesLength = inputBytes.Length;
 
             SKFApi.Struct_ECCSIGNATUREBLOB signBlob = new SKFApi.Struct_ECCSIGNATUREBLOB();
-            uintret = SKFApi.SKF_ECCSignData(phContainer, inputBytes, (uint)inputBytesLength, ref signBlob);
+            uintret = SKFApi.SKF_ECCSignData(phContainer, inputBytes, (uint)inputBytes.Length, ref signBlob);
 
             byte[] signValueBase64Encode = new byte[128];
             for (int i = 0; i < 64; i++)
@@ -1425,7 +1421,6 @@ namespace PriviRa
             }
 
             Array.Resize(ref inputBytes, 32);
-            int inputBytesLength = inputBytes.Length;
 
             //获取签名者实体
             byte[] pbBlob = new byte[300];
@@ -1458,7 +1453,6 @@ namespace PriviRa
             struPubKey.YCoordinate = array;
 
             byte[] valueBase64Decode = Convert.FromBase64String(signValue);
-            int valueBase64DecodeLength = valueBase64Decode.Length;
             SKFApi.Struct_ECCSIGNATUREBLOB sign = new SKFApi.Struct_ECCSIGNATUREBLOB();
             array = new byte[64];
             for (int i = 0; i < 64; i++)
@@ -1476,7 +1470,7 @@ namespace PriviRa
 
             sign.s = array;
 
-            uintret = SKFApi.SKF_ECCVerify(phDev, ref struPubKey, inputBytes, (uint)inputBytesLength, ref sign);
+            uintret = SKFApi.SKF_ECCVerify(phDev, ref struPubKey, inputBytes, (uint)inputBytes.Length, ref sign);
             if (uintret != 0)
             {
                 rtn[0] = "false";
@@ -1518,7 +1512,7 @@ namespace PriviRa
 
             //打开应用
             uint phApplication = 0;
-            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[2].ToString(), ref phApplication);
+            uintret = SKFApi.SKF_OpenApplication(phDev, arrapp[2], ref phApplication);
 
             //遍历容器
             byte[] listcon = new byte[256];
