@@ -76,19 +76,18 @@ namespace PriviRa
 
             //获取客户端版本
             rtn[0] = "true";
-            Microsoft.Win32.RegistryKey R = Microsoft.Win32.Registry.LocalMachine;
-            Microsoft.Win32.RegistryKey RegObj2;
-            RegObj2 = R.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography\\Defaults\\Provider\\Longmai mToken GM3000 CSP V1.1");
-            object TmpVal = null;
-            if (RegObj2 != null)
+            Microsoft.Win32.RegistryKey cspKey;
+            cspKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography\\Defaults\\Provider\\Longmai mToken GM3000 CSP V1.1");
+            object currentVer = null;
+            if (cspKey != null)
             {
-                TmpVal = RegObj2.GetValue("CurrentVer");
-                RegObj2.Close();
+                currentVer = cspKey.GetValue("CurrentVer");
+                cspKey.Close();
             }
 
-            if (TmpVal != null)
+            if (currentVer != null)
             {
-                rtn[1] = TmpVal.ToString().Trim();
+                rtn[1] = currentVer.ToString().Trim();
             }
             else
             {
