@@ -13,8 +13,7 @@ namespace PriviRa
         {
             fileSize = 2097152;//默认log文本大小为2M
 
-            string defalt_logfilepath = System.IO.Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;//默认log文本路径：程序当前路径
-            fileLogPath = defalt_logfilepath;
+            fileLogPath = System.IO.Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;//默认log文本路径：程序当前路径
         }
 
         public static void errorLog(String Message)
@@ -40,8 +39,7 @@ namespace PriviRa
 
             try
             {
-                DateTime dt = DateTime.Now;
-                swr.WriteLine("时间:" + dt.ToString());
+                swr.WriteLine("时间:" + DateTime.Now.ToString());
                 swr.WriteLine(Message);
                 swr.WriteLine();
                 swr.Flush();
