@@ -238,8 +238,7 @@ namespace PriviRa
                 signCerSn = signCerSn.Split(new char[] { '|', '|' })[2];
                 string cerValue = xTXAppClass.SOF_ExportUserCert(signCerSn);
                 //用签名证书验签
-                bool ret = xTXAppClass.SOF_VerifySignedFile(cerValue, filePath, signValue);
-                if (ret)
+                if (xTXAppClass.SOF_VerifySignedFile(cerValue, filePath, signValue))
                 {
                     result[0] = "true";
                     result[1] = "文件验签成功";
