@@ -4,7 +4,7 @@ using Xunit;
 namespace PriviRa.Tests
 {
     /// <summary>
-    /// 两种实现共有的作业：BJCA锁、GM3000 RSA锁、GM3000 SM2锁
+    /// 两种实现共有的接口：BJCA锁、GM3000 RSA锁、GM3000 SM2锁
     /// </summary>
     public class CryptInterfaceTests
     {
